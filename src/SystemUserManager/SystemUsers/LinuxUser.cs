@@ -1,0 +1,9 @@
+using CsvHelper.Configuration;
+
+namespace SystemUserManagerPlugin
+{
+    public class LinuxUser : SystemUser
+    {
+        public string Shell { get; set; }
+    }
+}
