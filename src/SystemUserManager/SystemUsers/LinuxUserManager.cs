@@ -111,6 +111,12 @@ namespace SystemUserManagerPlugin
         public void RefreshGroups()
         {
             Groups = ReadCSV<LinuxGroup, LinuxGroupClassMap>(groupfile, ":");
+
+            foreach (var group in Groups)
+            {
+                var members = group.Members.Split(',');
+                group.Users = Users.OfType<LinuxUser>().Where(u => members.Contains(u.Username)).ToList();
+            }
         }
 
         public SystemUser GetUser(string Name)
@@ -135,8 +141,8 @@ namespace SystemUserManagerPlugin
             public LinuxGroupClassMap()
             {
                 Map(m => m.Name).Index(0);
-                Map(m => m.GroupId).Index(1);
-                Map(m => m.Members).Index(2);
+                Map(m => m.GroupId).Index(2);
+                Map(m => m.Members).Index(3);
             }
         }
     }
