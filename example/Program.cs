@@ -10,7 +10,7 @@ namespace SystemUserManagerExample
     {
         public static int Main(string[] args)
         {
-            var os = OperatingSystem.IsWindows() ? SupportedOS.Windows : OperatingSystem.IsMacOS() ? SupportedOS.OSX : SupportedOS.Linux;
+            var os = OperatingSystem.IsWindows() ? SupportedOS.Windows : SupportedOS.Linux;
             var features = new FeatureManager();
             new PluginMain(Utilities.DefaultLogger, features, os).Init(out WebMethodsBase APIMethods);
             var manager = features.RequestFeature<IUserManager>();

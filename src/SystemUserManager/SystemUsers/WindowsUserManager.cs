@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.DirectoryServices.AccountManagement;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 
 
 namespace SystemUserManagerPlugin
@@ -28,7 +29,8 @@ namespace SystemUserManagerPlugin
                 {
                     account.SamAccountName      = User.Username;
                     account.DisplayName         = User.FullName;
-                    account.PasswordNotRequired = true;
+                    account.PasswordNotRequired = false;
+                    account.SetPassword(Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
                     account.Enabled             = true;
                     if (!string.IsNullOrEmpty(UserHomeBase))
                         account.HomeDirectory = Path.Combine(UserHomeBase, User.Username);
