@@ -12,7 +12,7 @@ namespace SystemUserManagerExample
         {
             var os = OperatingSystem.IsWindows() ? SupportedOS.Windows : SupportedOS.Linux;
             var features = new FeatureManager();
-            new PluginMain(Utilities.DefaultLogger, features, os).Init(out WebMethodsBase APIMethods);
+            new PluginMain(Utilities.DefaultLogger, features, os).Init(out _);
             var manager = features.RequestFeature<IUserManager>();
 
             var command = args.Length > 0 ? args[0] : "";

@@ -13,7 +13,7 @@ namespace SystemUserManagerTests
         private static IUserManager Start(SupportedOS os)
         {
             var features = new FeatureManager();
-            new PluginMain(Utilities.DefaultLogger, features, os).Init(out WebMethodsBase APIMethods);
+            new PluginMain(Utilities.DefaultLogger, features, os).Init(out _);
             return features.RequestFeature<IUserManager>();
         }
 
